@@ -27,8 +27,9 @@ namespace DrCoder.Installer.Tests
         private Sandbox FolderSetup()
         {
             var box = new Sandbox(builds, builds.Plain);
-            File.WriteAllText(Path.Combine(box.App, "DrCoder.exe"), "#!/bin/sh\npwd > \"$HOME/launched\"\n");
-            File.SetUnixFileMode(Path.Combine(box.App, "DrCoder.exe"), (UnixFileMode)0x1ED);
+            string exe = Path.Combine(box.App, "DrCoder.exe");
+            File.WriteAllText(exe, "#!/bin/sh\npwd > \"$HOME/launched\"\n");
+            File.SetUnixFileMode(exe, File.GetUnixFileMode(exe) | UnixFileMode.UserExecute);
             foreach (string dir in new[] { "sub", "release", ".git", Path.Combine("sub", "release") })
             {
                 Directory.CreateDirectory(Path.Combine(box.App, dir));
