@@ -6,6 +6,7 @@ using System.IO.Compression;
 using System.Linq;
 using System.Threading;
 using System.Xml.Linq;
+using Xunit;
 
 namespace DrCoder.Installer.Tests
 {
@@ -54,17 +55,9 @@ namespace DrCoder.Installer.Tests
             {
                 string log = build.StandardOutput.ReadToEnd();
                 build.WaitForExit();
-                Assert(build.ExitCode == 0, "Build failed:\n" + log);
+                Assert.True(build.ExitCode == 0, "Build failed:\n" + log);
             }
             return Path.Combine(project, "bin", "Release", "net48", "DrCoder-Setup.exe");
-        }
-
-        internal static void Assert(bool condition, string message)
-        {
-            if (!condition)
-            {
-                throw new Exception(message);
-            }
         }
     }
 
@@ -121,7 +114,7 @@ namespace DrCoder.Installer.Tests
         /// </summary>
         public static string Finish(Process process)
         {
-            SetupBuilds.Assert(process.WaitForExit(60000), "The setup did not end.");
+            Assert.True(process.WaitForExit(60000), "The setup did not end.");
             return process.StandardOutput.ReadToEnd() + process.StandardError.ReadToEnd();
         }
 
@@ -172,7 +165,7 @@ namespace DrCoder.Installer.Tests
                 info.RedirectStandardOutput = true;
                 Process xdotool = Process.Start(info);
                 started.Add(xdotool);
-                SetupBuilds.Assert(xdotool.WaitForExit(30000), "No window: " + title + " " + button);
+                Assert.True(xdotool.WaitForExit(30000), "No window: " + title + " " + button);
             }
         }
 

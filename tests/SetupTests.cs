@@ -7,6 +7,7 @@ namespace DrCoder.Installer.Tests
     public sealed class SetupTests : IClassFixture<SetupBuilds>, IDisposable
     {
         private const string Welcome = "DrCoder Setup .+ Zennovo";
+        private const string Finished = "DrCoder Installation Complete";
         private const string Confirm = "Uninstall DrCoder .+ Zennovo";
         private readonly SetupBuilds builds;
 
@@ -93,7 +94,7 @@ namespace DrCoder.Installer.Tests
 
             setup = box.Start(box.Setup);
             Sandbox.Click(Welcome, "Yes");
-            Sandbox.Click("DrCoder Installation Complete", "No");
+            Sandbox.Click(Finished, "No");
             Sandbox.Finish(setup);
             foreach (string file in new[] { Path.Combine("sub", "file.txt"), "Uninstall.exe", "DrCoder.ico" })
             {
@@ -111,7 +112,7 @@ namespace DrCoder.Installer.Tests
             Sandbox box = FolderSetup();
             var setup = box.Start(box.Setup);
             Sandbox.Click(Welcome, "Yes");
-            Sandbox.Click("DrCoder Installation Complete", "Yes");
+            Sandbox.Click(Finished, "Yes");
             Sandbox.Finish(setup);
             string launched = Path.Combine(box.Home, "launched");
             Assert.True(Sandbox.Eventually(() => File.Exists(launched) && File.ReadAllText(launched) != ""));
