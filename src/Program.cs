@@ -75,6 +75,7 @@ namespace DrCoder.Installer
 
                 string sourceDir = AppDomain.CurrentDomain.BaseDirectory;
                 bool extracted = false;
+                string tempZip = null;
 
                 // 1. Extract ZIP Payload if present
                 try
@@ -86,7 +87,7 @@ namespace DrCoder.Installer
                             // The resource is copied to a temp file with a GUID name, so parallel
                             // runs never share a path. The file is deleted after extraction, and a
                             // failed delete is ignored.
-                            string tempZip = Path.Combine(Path.GetTempPath(), "drcoder_setup_" + Guid.NewGuid().ToString("N") + ".zip");
+                            tempZip = Path.Combine(Path.GetTempPath(), "drcoder_setup_" + Guid.NewGuid().ToString("N") + ".zip");
                             using (var fileStream = new FileStream(tempZip, FileMode.Create, FileAccess.Write))
                             {
                                 payloadStream.CopyTo(fileStream);
@@ -113,14 +114,21 @@ namespace DrCoder.Installer
                                 }
                             }
                             try { File.Delete(tempZip); } catch { }
-                            // This is set only after every entry is extracted. Any exception, even
-                            // midway, is swallowed by the outer catch and leaves it false, so the
-                            // folder copy below runs over whatever was written.
+                            // This is set only after every entry is extracted.
                             extracted = true;
                         }
                     }
                 }
-                catch { }
+                catch
+                {
+                    // A payload that fails midway fails the install, in place of the folder copy
+                    // below running over whatever was written, and its temp copy is deleted too.
+                    if (tempZip != null)
+                    {
+                        try { File.Delete(tempZip); } catch { }
+                    }
+                    throw;
+                }
 
                 // 2. Fallback: Direct file copy
                 if (!extracted)
@@ -230,10 +238,9 @@ namespace DrCoder.Installer
 
             try
             {
-                // Uninstall removes the folder this executable runs from. The registry entry
-                // points at the Uninstall.exe copied into the install folder, so that is the
-                // folder removed. Run from anywhere else, that other folder is deleted instead.
-                string installDir = AppDomain.CurrentDomain.BaseDirectory;
+                // Uninstall removes the per-user install folder, the same one that install writes
+                // to, wherever this executable runs from.
+                string installDir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Programs", APP_NAME);
 
                 // 1. Remove Start Menu
                 string startMenuDir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.StartMenu), "Programs", APP_NAME);

@@ -131,6 +131,13 @@ namespace DrCoder.Installer.Tests
             Assert.Null(box.Entry());
             Assert.True(Sandbox.Eventually(() => !Directory.Exists(box.InstallDir)));
             Assert.True(Sandbox.Eventually(() => !File.Exists(Path.Combine(box.Temp, "drcoder_uninstall.cmd"))));
+
+            // Run from the folder that it was downloaded to, the setup removes the install folder
+            // and leaves its own.
+            box.Run(box.Setup, "/S");
+            box.Run(box.Setup, "/UNINSTALL", "/S");
+            Assert.True(Sandbox.Eventually(() => !Directory.Exists(box.InstallDir)));
+            Assert.True(File.Exists(box.Setup));
         }
 
         [Fact]
