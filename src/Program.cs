@@ -85,8 +85,8 @@ namespace DrCoder.Installer
                         if (payloadStream != null)
                         {
                             // The resource is copied to a temp file with a GUID name, so parallel
-                            // runs never share a path. The file is deleted after extraction, and a
-                            // failed delete is ignored.
+                            // runs never share a path. The file is deleted afterwards, whether or
+                            // not extraction succeeds, and a failed delete is ignored.
                             tempZip = Path.Combine(Path.GetTempPath(), "drcoder_setup_" + Guid.NewGuid().ToString("N") + ".zip");
                             using (var fileStream = new FileStream(tempZip, FileMode.Create, FileAccess.Write))
                             {
@@ -113,21 +113,18 @@ namespace DrCoder.Installer
                                     }
                                 }
                             }
-                            try { File.Delete(tempZip); } catch { }
-                            // This is set only after every entry is extracted.
+                            // This is set only after every entry is extracted. An exception midway
+                            // fails the install, so the folder copy below never runs over it.
                             extracted = true;
                         }
                     }
                 }
-                catch
+                finally
                 {
-                    // A payload that fails midway fails the install, in place of the folder copy
-                    // below running over whatever was written, and its temp copy is deleted too.
                     if (tempZip != null)
                     {
                         try { File.Delete(tempZip); } catch { }
                     }
-                    throw;
                 }
 
                 // 2. Fallback: Direct file copy
