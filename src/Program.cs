@@ -393,8 +393,7 @@ namespace DrCoder.Installer
         private static void CopyDirectory(string sourceDir, string targetDir, bool isRoot)
         {
             // Copy files
-            string[] files = Directory.GetFiles(sourceDir);
-            foreach (string file in files)
+            foreach (string file in Directory.GetFiles(sourceDir))
             {
                 string fileName = Path.GetFileName(file);
                 // Skip outer setup binary if in root
@@ -406,8 +405,7 @@ namespace DrCoder.Installer
             }
 
             // Copy subdirectories
-            string[] dirs = Directory.GetDirectories(sourceDir);
-            foreach (string dir in dirs)
+            foreach (string dir in Directory.GetDirectories(sourceDir))
             {
                 string dirName = Path.GetFileName(dir);
                 // Skip release folder & Git history in recursive copies
